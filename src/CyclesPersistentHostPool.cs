@@ -73,7 +73,7 @@ public sealed class CyclesPersistentHostPool : IAsyncDisposable
         IDisposable? adaptiveLease = null;
         if (adaptiveSlots != null)
         {
-            Task<IDisposable> waitForAdaptiveLease = adaptiveSlots.AcquireAsync(token);
+            Task<IDisposable> waitForAdaptiveLease = adaptiveSlots.EnterAsync(token);
             adaptiveLease = await waitForAdaptiveLease;
         }
         try
