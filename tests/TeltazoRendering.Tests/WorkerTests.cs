@@ -1,0 +1,111 @@
+using System.Buffers.Binary;
+using System.IO.Compression;
+using Teltazo.Rendering;
+using Xunit;
+
+namespace Teltazo.Rendering.Tests;
+
+/// <summary>
+/// One worker run on the stand-ins in stubs/: a plain and a trial job, a job cancelled before its
+/// claim, a job whose view has no camera, and a render lost to an earlier worker crash.
+/// </summary>
+public sealed class WorkerRun : IAsyncLifetime
+{
+    public Samples Samples { get; } = new();
+    public string Worker { get; } = Guid.NewGuid().ToString("N");
+    public CyclesJob Plain = null!, Trial = null!, Cancelled = null!, Broken = null!, Lost = null!;
+
+    public async Task InitializeAsync()
+    {
+        string cache = Path.Combine(Samples.Folder, "cache");
+        Lost = await Samples.SubmitAsync();
+        Assert.True(Samples.Queue.TryClaim(Lost, new RenderClaim(Worker, Guid.NewGuid().ToString("N"), DateTimeOffset.UtcNow)));
+        RenderQueue.WriteJson(Path.Combine(cache, "jobs", Lost.Id, "job.json"), Lost);
+
+        Plain = await Samples.SubmitAsync();
+        Trial = Samples.Job();
+        Trial.Version = 2;
+        Trial.TrialWatermark = true;
+        await Samples.SubmitAsync(Trial);
+        Cancelled = await Samples.SubmitAsync();
+        Samples.Queue.Cancel(Cancelled.Id);
+        string frame = Directory.CreateDirectory(Path.Combine(Samples.Folder, "no-camera")).FullName;
+        File.Copy(Path.Combine(Samples.Example("frame"), "transforms.json"), Path.Combine(frame, "transforms.json"));
+        File.WriteAllText(Path.Combine(frame, "view.xml"), "<cycles><transform translate=\"0 0 -4\" /></cycles>");
+        Broken = await Samples.SubmitAsync(Samples.Job(), frame);
+
+        var sample = new WorkerResourceSample(DateTimeOffset.UtcNow, Environment.ProcessorCount, null, null, null, []);
+        var ceiling = AdaptiveWorkerPolicy.Ceiling(sample);
+        await using var compositors = new CyclesCompositorPool(Path.Combine(Samples.Root, "stubs", "runtime"), ceiling.Compositors);
+        var scheduler = new AdaptiveRenderScheduler(sample, ceiling, compositors.ConfigureAsync, () => (compositors.ActiveCount, compositors.WaitingCount));
+        var cycles = new CyclesJobExecutor(Path.Combine(Samples.Root, "stubs", "cycles", "cycles"), Path.Combine(Samples.Root, "stubs", "runtime"), null, compositors, scheduler.Cycles);
+        var engine = new RenderWorkerEngine(Samples.Queue, cache, Worker, ["CPU"], new RenderEngineDispatcher(cycles, null!))
+        {
+            Scheduler = scheduler,
+            PostprocessQueue = new RenderPostprocessQueue()
+        };
+        using var stop = new CancellationTokenSource(TimeSpan.FromMinutes(3));
+        var run = engine.RunAsync(stop.Token);
+        while (!stop.IsCancellationRequested && Samples.Queue.ReadJobs().Any(entry => entry.Status.State is RenderJobState.Queued or RenderJobState.Rendering or RenderJobState.Publishing))
+            await Task.Delay(200);
+        stop.Cancel();
+        await run;
+    }
+
+    public Task DisposeAsync()
+    {
+        Samples.Dispose();
+        return Task.CompletedTask;
+    }
+}
+
+public sealed class WorkerTests(WorkerRun run) : IClassFixture<WorkerRun>
+{
+    [Fact]
+    public async Task QueuedJobIsRenderedComposedAndPublished()
+    {
+        Assert.Equal(RenderJobState.Completed, run.Samples.Queue.ReadStatus(run.Plain.Id).State);
+        string image = await run.Samples.Queue.DownloadResultAsync(run.Plain.Id, Path.Combine(run.Samples.Folder, "plain"), CancellationToken.None);
+        Assert.Equal((64, 48), ReadPng(image).Size);
+        Assert.True(File.Exists(Path.Combine(run.Samples.Folder, "plain", "Final.postprocess.json")));
+        Assert.NotEmpty(Directory.GetFiles(Path.Combine(run.Samples.Queue.JobDirectory(run.Plain.Id), "previews"), "*.png"));
+        Assert.Contains(run.Samples.Queue.ReadWorkers(), worker => worker.Id == run.Worker);
+    }
+
+    [Fact]
+    public async Task TrialJobIsWatermarked()
+    {
+        Assert.Equal(RenderJobState.Completed, run.Samples.Queue.ReadStatus(run.Trial.Id).State);
+        var plain = ReadPng(await run.Samples.Queue.DownloadResultAsync(run.Plain.Id, Path.Combine(run.Samples.Folder, "compare"), CancellationToken.None));
+        var trial = ReadPng(await run.Samples.Queue.DownloadResultAsync(run.Trial.Id, Path.Combine(run.Samples.Folder, "trial"), CancellationToken.None));
+        Assert.Equal(plain.Size, trial.Size);
+        Assert.NotEqual(plain.Pixels, trial.Pixels);
+    }
+
+    [Fact]
+    public async Task CancelledFailedAndLostJobsEndAccordinglyAndFailedOnesRetry()
+    {
+        Assert.Equal(RenderJobState.Cancelled, run.Samples.Queue.ReadStatus(run.Cancelled.Id).State);
+        Assert.Equal(RenderJobState.Interrupted, run.Samples.Queue.ReadStatus(run.Lost.Id).State);
+        var failed = run.Samples.Queue.ReadStatus(run.Broken.Id);
+        Assert.Equal(RenderJobState.Failed, failed.State);
+        Assert.Contains("Invalid separated Cycles scene or view", failed.Message);
+
+        var retry = await run.Samples.Queue.RetryJobAsync(run.Broken.Id, CancellationToken.None);
+        Assert.Equal(run.Broken.Id, retry.RetryOf);
+        Assert.Equal(RenderJobState.Queued, run.Samples.Queue.ReadStatus(retry.Id).State);
+        Assert.Equal(retry.Id, run.Samples.Queue.ReadLatestJob(run.Broken.Id).Id);
+    }
+
+    internal static ((int, int) Size, byte[] Pixels) ReadPng(string path)
+    {
+        byte[] png = File.ReadAllBytes(path);
+        var size = (BinaryPrimitives.ReadInt32BigEndian(png.AsSpan(16)), BinaryPrimitives.ReadInt32BigEndian(png.AsSpan(20)));
+        using var data = new MemoryStream();
+        for (int at = 8; at < png.Length; at += 12 + BinaryPrimitives.ReadInt32BigEndian(png.AsSpan(at)))
+            if (png.AsSpan(at + 4, 4).SequenceEqual("IDAT"u8)) data.Write(png, at + 8, BinaryPrimitives.ReadInt32BigEndian(png.AsSpan(at)));
+        using var pixels = new MemoryStream();
+        using (var inflate = new ZLibStream(new MemoryStream(data.ToArray()), CompressionMode.Decompress)) inflate.CopyTo(pixels);
+        return (size, pixels.ToArray());
+    }
+}
