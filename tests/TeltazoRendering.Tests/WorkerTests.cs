@@ -7,20 +7,30 @@ namespace Teltazo.Rendering.Tests;
 
 /// <summary>
 /// One worker run on the stand-ins in stubs/: a plain and a trial job, a job cancelled before its
-/// claim, a job whose view has no camera, and a render lost to an earlier worker crash.
+/// claim, a job whose view has no camera, and, left by an earlier run of the same worker, a render
+/// lost to a crash and a native render checkpoint not yet composed.
 /// </summary>
 public sealed class WorkerRun : IAsyncLifetime
 {
     public Samples Samples { get; } = new();
     public string Worker { get; } = Guid.NewGuid().ToString("N");
-    public CyclesJob Plain = null!, Trial = null!, Cancelled = null!, Broken = null!, Lost = null!;
+    public CyclesJob Plain = null!, Trial = null!, Cancelled = null!, Broken = null!, Lost = null!, Staged = null!;
 
     public async Task InitializeAsync()
     {
-        string cache = Path.Combine(Samples.Folder, "cache");
-        Lost = await Samples.SubmitAsync();
-        Assert.True(Samples.Queue.TryClaim(Lost, new RenderClaim(Worker, Guid.NewGuid().ToString("N"), DateTimeOffset.UtcNow)));
-        RenderQueue.WriteJson(Path.Combine(cache, "jobs", Lost.Id, "job.json"), Lost);
+        string cache = Path.Combine(Samples.Folder, "cache"), executable = Path.Combine(Samples.Root, "stubs", "cycles", "cycles");
+        async Task<string> SpoolAsync(CyclesJob job)
+        {
+            await Samples.SubmitAsync(job);
+            Assert.True(Samples.Queue.TryClaim(job, new RenderClaim(Worker, Guid.NewGuid().ToString("N"), DateTimeOffset.UtcNow)));
+            RenderQueue.WriteJson(Path.Combine(cache, "jobs", job.Id, "job.json"), job);
+            return Path.Combine(cache, "jobs", job.Id);
+        }
+        await SpoolAsync(Lost = Samples.Job());
+        string working = Path.Combine(await SpoolAsync(Staged = Samples.Job()), "working");
+        CyclesSceneAssembler.Assemble(Samples.Example("scene"), Samples.Example("frame"), working, CancellationToken.None);
+        var rendered = await CyclesProcessRunner.RunAsync(executable, working, Staged, null, null, CancellationToken.None);
+        RenderQueue.WriteJson(Path.Combine(working, "..", "rendered.json"), new { File = Path.GetFileName(rendered.Path), rendered.Samples });
 
         Plain = await Samples.SubmitAsync();
         Trial = Samples.Job();
@@ -38,7 +48,7 @@ public sealed class WorkerRun : IAsyncLifetime
         var ceiling = AdaptiveWorkerPolicy.Ceiling(sample);
         await using var compositors = new CyclesCompositorPool(Path.Combine(Samples.Root, "stubs", "runtime"), ceiling.Compositors);
         var scheduler = new AdaptiveRenderScheduler(sample, ceiling, compositors.ConfigureAsync, () => (compositors.ActiveCount, compositors.WaitingCount));
-        var cycles = new CyclesJobExecutor(Path.Combine(Samples.Root, "stubs", "cycles", "cycles"), Path.Combine(Samples.Root, "stubs", "runtime"), null, compositors, scheduler.Cycles);
+        var cycles = new CyclesJobExecutor(executable, Path.Combine(Samples.Root, "stubs", "runtime"), null, compositors, scheduler.Cycles);
         var engine = new RenderWorkerEngine(Samples.Queue, cache, Worker, ["CPU"], new RenderEngineDispatcher(cycles, null!))
         {
             Scheduler = scheduler,
@@ -83,10 +93,18 @@ public sealed class WorkerTests(WorkerRun run) : IClassFixture<WorkerRun>
     }
 
     [Fact]
-    public async Task CancelledFailedAndLostJobsEndAccordinglyAndFailedOnesRetry()
+    public async Task RestartedWorkerMarksALostRenderInterruptedAndFinishesACheckpoint()
+    {
+        Assert.Equal(RenderJobState.Interrupted, run.Samples.Queue.ReadStatus(run.Lost.Id).State);
+        Assert.Equal(RenderJobState.Completed, run.Samples.Queue.ReadStatus(run.Staged.Id).State);
+        string image = await run.Samples.Queue.DownloadResultAsync(run.Staged.Id, Path.Combine(run.Samples.Folder, "staged"), CancellationToken.None);
+        Assert.Equal((64, 48), ReadPng(image).Size);
+    }
+
+    [Fact]
+    public async Task CancelledAndFailedJobsEndAccordinglyAndFailedOnesRetry()
     {
         Assert.Equal(RenderJobState.Cancelled, run.Samples.Queue.ReadStatus(run.Cancelled.Id).State);
-        Assert.Equal(RenderJobState.Interrupted, run.Samples.Queue.ReadStatus(run.Lost.Id).State);
         var failed = run.Samples.Queue.ReadStatus(run.Broken.Id);
         Assert.Equal(RenderJobState.Failed, failed.State);
         Assert.Contains("Invalid separated Cycles scene or view", failed.Message);
