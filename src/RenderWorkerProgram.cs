@@ -55,8 +55,14 @@ public static class RenderWorkerProgram
                 await Task.Delay(TimeSpan.FromSeconds(5), token);
             }
         }
-        // RunAsync drains the finishing queue itself once stopped.
-        await Task.WhenAll(UntilStopped(discovery.RunAsync, stop.Token), UntilStopped(ObserveAsync, stop.Token), UntilStopped(engine.RunAsync, stop.Token));
+        var loops = Task.WhenAll(UntilStopped(discovery.RunAsync, stop.Token), UntilStopped(ObserveAsync, stop.Token));
+        // RunAsync drains the finishing queue itself once stopped; an engine that fails stops the loops.
+        try { await UntilStopped(engine.RunAsync, stop.Token); }
+        finally
+        {
+            stop.Cancel();
+            await loops;
+        }
         Log("Worker stopped.");
         return 0;
     }
