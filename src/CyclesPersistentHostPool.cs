@@ -193,9 +193,10 @@ public sealed class CyclesPersistentHostPool : IAsyncDisposable
                     }
                     catch (Exception error) when (error is SceneCacheUnavailableException)
                     {
+                        // Only a fresh host gets here, and another fresh host would find the same
+                        // scene or settings missing, so the error ends the run.
                         if (host != null) await ReturnAsync(host, false);
-                        stageLog?.Invoke(error.Message + "; starting a fresh Cycles host");
-                        continue;
+                        throw;
                     }
                     catch (Exception error) when (
                         error is
@@ -210,6 +211,13 @@ public sealed class CyclesPersistentHostPool : IAsyncDisposable
                         await DisableAsync(error.Message);
                         stageLog?.Invoke($"Persistent Cycles unavailable; falling back to one-shot path: {error.Message}");
                         return null;
+                    }
+                    catch when (host != null)
+                    {
+                        // Any other failure, cancellation or an IO or data error among them, still
+                        // returns the host, so its process and slot are released.
+                        await ReturnAsync(host, false);
+                        throw;
                     }
                 }
             }
@@ -496,9 +504,11 @@ public sealed class CyclesPersistentHostPool : IAsyncDisposable
                 timeout.CancelAfter(TimeSpan.FromSeconds(45));
                 Task connection = pipe.WaitForConnectionAsync(timeout.Token);
                 // Racing the connection against process exit turns a worker that crashes on
-                // startup into a protocol error at once, instead of a 45-second wait.
+                // startup into a protocol error at once, instead of a 45-second wait. A cancelled
+                // exit wait is the caller's cancellation, not an exit.
                 if (await Task.WhenAny(connection, child.WaitForExitAsync(token)) != connection)
                 {
+                    token.ThrowIfCancellationRequested();
                     throw new PersistentProtocolException("Cycles host exited before accepting persistent commands.");
                 }
                 await connection;

@@ -101,9 +101,13 @@ public static class CyclesProcessRunner
                 var connected = server.WaitForConnectionAsync(linked.Token);
                 // Waiting on both tasks stops a renderer that crashes at startup from costing the
                 // full 45 second connect timeout. The exit wait uses the caller token, not the
-                // linked one.
+                // linked one, so its cancellation is the caller's and not an exit.
                 var connectedOrExited = await Task.WhenAny(connected, process.WaitForExitAsync(token));
-                if (!ReferenceEquals(connectedOrExited, connected))
+                token.ThrowIfCancellationRequested();
+                // A fast renderer can connect, finish and exit before its connection is accepted,
+                // so the accept gets a short grace once the process is gone.
+                if (!ReferenceEquals(connectedOrExited, connected) &&
+                    !ReferenceEquals(await Task.WhenAny(connected, Task.Delay(TimeSpan.FromSeconds(2))), connected))
                     throw new InvalidOperationException(
                         "Cycles exited before connecting: " + await err);
 

@@ -48,15 +48,15 @@ public sealed partial class LuxCoreJobExecutor : IStagedRenderJobExecutor
         // main image, so this is rejected up front.
         if(LayerSamples(job,"BeautySamples")<job.Samples)throw new InvalidDataException("LuxCore compositor passes must use the main sample count.");
         var python=Path.Combine(runtime,"python","python.exe");
-        // The port is reserved per run even when a pooled host is reused, and commands are sent to
-        // this port rather than the host's own.
+        // A port is reserved per run for a fresh host; once a host is leased, commands go to that
+        // host's own port, since a reused host listens on the port of the run that started it.
         int port=RenderPortAllocator.Reserve();
         bool ephemeral=recipe["EphemeralMaterials"]?.GetValue<bool>()==true;
         // A camera-program cache key is formed only for ephemeral-material jobs that name both a
         // scene directory and a camera program; everything else falls back to a key derived from
         // the frame.
         string? hint=recipe["SceneDirectory"]?.GetValue<string>(),camera=recipe["CameraProgram"]?.GetValue<string>(),key=ephemeral&&hint!=null&&camera!=null?RenderSceneCacheIdentity.ForCameraProgram(hint,camera,"luxcore-direct",submit:ephemeral?0:null):null;
-        string sceneKey=key??RenderSceneCacheIdentity.Required(frame,"luxcore",Directory.GetParent(hint??"")?.FullName??frame);
+        string sceneKey=key??RenderSceneCacheIdentity.Required(frame,"luxcore",(hint==null?null:Directory.GetParent(hint)?.FullName)??frame);
         // The runtime bin directory is prepended to PATH so the controller resolves the bundled
         // luxcore.dll ahead of any other copy.
         var start=new ProcessStartInfo(python){WorkingDirectory=runtime,UseShellExecute=false,CreateNoWindow=true};start.ArgumentList.Add(controller);start.ArgumentList.Add(port.ToString());start.EnvironmentVariables["PATH"]=Path.Combine(runtime,"runtime","bin")+Path.PathSeparator+(Environment.GetEnvironmentVariable("PATH")??"");
@@ -115,6 +115,7 @@ public sealed partial class LuxCoreJobExecutor : IStagedRenderJobExecutor
         // A pooled host is looked up by scene key and may already hold this scene loaded; without
         // a pool a fresh controller is started and disposed in the finally.
         host=luxCoreHosts!=null?await luxCoreHosts.GetOrCreateAsync(sceneKey,create,token):await create();
+        port=host.Port;
         try
         {
             progress(new(15,0,"Starting LuxCore controller",job.Device));

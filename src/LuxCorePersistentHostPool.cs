@@ -89,8 +89,9 @@ public sealed class LuxCorePersistentHostPool : IAsyncDisposable
         finally
         {
             // The slot is released even if teardown throws, so a failing dispose cannot shrink
-            // admission.
-            admission.Release();
+            // admission; once the pool is disposed, so is the semaphore, and nothing is released.
+            lock (gate)
+                if (!disposed) admission.Release();
         }
     }
 
@@ -104,8 +105,8 @@ public sealed class LuxCorePersistentHostPool : IAsyncDisposable
             foreach (var host in idle)
                 hosts.Remove(host);
         }
-        foreach (var host in idle)
-            await host.DisposeAsync();
+        // Every host is torn down even when one of them throws.
+        await Task.WhenAll(idle.Select(host => host.DisposeAsync().AsTask()));
     }
 
     /// <summary>Every five seconds, removes idle hosts that have exited or have been idle for
@@ -126,8 +127,9 @@ public sealed class LuxCorePersistentHostPool : IAsyncDisposable
                     foreach (var host in stale)
                         hosts.Remove(host);
                 }
-                foreach (var host in stale)
-                    await host.DisposeAsync();
+                // Teardown errors are only traced, so one failing host cannot stop harvesting.
+                try { await Task.WhenAll(stale.Select(host => host.DisposeAsync().AsTask())); }
+                catch (Exception error) { Trace.WriteLine("LuxCore idle host retirement failed: " + error); }
             }
         }
         catch (OperationCanceledException) when (stopping.IsCancellationRequested) { }
@@ -139,10 +141,10 @@ public sealed class LuxCorePersistentHostPool : IAsyncDisposable
         lock (gate)
         {
             // Repeated disposal returns at once, so hosts and the semaphore are disposed only
-            // once.
+            // once. Leased hosts are left to their holders, whose ReturnAsync disposes them.
             if (disposed) return;
             disposed = true;
-            remaining = hosts.ToArray();
+            remaining = hosts.Where(h => !h.Busy).ToArray();
             hosts.Clear();
         }
         // Maintenance is stopped and awaited before hosts are disposed, so it cannot dispose the
@@ -150,11 +152,14 @@ public sealed class LuxCorePersistentHostPool : IAsyncDisposable
         await stopping.CancelAsync();
         await maintenance;
         // Host teardown waits for process exit without a token, so shutdown does not return
-        // while a host still holds its executable.
-        foreach (var host in remaining)
-            await host.DisposeAsync();
-        stopping.Dispose();
-        admission.Dispose();
+        // while an idle host still holds its executable. Every host is torn down, and the token
+        // source and semaphore are disposed, even when one teardown throws.
+        try { await Task.WhenAll(remaining.Select(host => host.DisposeAsync().AsTask())); }
+        finally
+        {
+            stopping.Dispose();
+            admission.Dispose();
+        }
     }
 
     internal sealed class Host : IAsyncDisposable

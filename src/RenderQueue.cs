@@ -260,6 +260,8 @@ public sealed class RenderQueue
     {
         // Once a job is removed, late status writes from a worker are ignored so that the job
         // directory is not recreated.
+        // The lock keeps a removal from landing between the check and the write.
+        using var _ = AcquireMutationLock(CancellationToken.None);
         if (WasRemoved(id)) return;
         status.UpdatedUtc = DateTimeOffset.UtcNow;
         WriteJson(Path.Combine(JobDirectory(id), "status.json"), status);

@@ -306,7 +306,9 @@ public sealed partial class RenderWorkerEngine
                 {
                     break;
                 }
-                catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
+                // A lost claim (InvalidDataException from PublishOutcomeAsync) also leaves its spool
+                // for a later pass instead of stopping the worker.
+                catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or InvalidDataException)
                 {
                     Log?.Invoke("Queue unavailable; local work retained: " + exception.Message);
                     await Task.Delay(TimeSpan.FromSeconds(5), token);
@@ -500,9 +502,9 @@ public sealed partial class RenderWorkerEngine
                     string target = RenderQueue.SafePath(queue.JobDirectory(job.Id), relative);
                     Directory.CreateDirectory(Path.GetDirectoryName(target)!);
                     string temporary = target + ".tmp";
-                    await using var source = File.OpenRead(png);
-                    await using var output = File.Create(temporary);
-                    await source.CopyToAsync(output, cancel);
+                    await using (var source = File.OpenRead(png))
+                    await using (var output = File.Create(temporary))
+                        await source.CopyToAsync(output, cancel);
                     // Previews are copied to a .tmp name and then moved, so the published preview
                     // path never points to a partial PNG.
                     File.Move(temporary, target);
@@ -806,9 +808,9 @@ public sealed partial class RenderWorkerEngine
             string target = RenderQueue.SafePath(owner.queue.JobDirectory(job.Id), relative);
             Directory.CreateDirectory(Path.GetDirectoryName(target)!);
             string temporary = target + ".tmp";
-            await using var source = File.OpenRead(png);
-            await using var output = File.Create(temporary);
-            await source.CopyToAsync(output, token);
+            await using (var source = File.OpenRead(png))
+            await using (var output = File.Create(temporary))
+                await source.CopyToAsync(output, token);
             File.Move(temporary, target);
             Volatile.Write(ref preview, relative);
         }

@@ -115,6 +115,25 @@ public sealed class WorkerTests(WorkerRun run) : IClassFixture<WorkerRun>
         Assert.Equal(retry.Id, run.Samples.Queue.ReadLatestJob(run.Broken.Id).Id);
     }
 
+    [Fact]
+    public async Task OutcomeOfAJobNowClaimedByAnotherWorkerWaitsForALaterPass()
+    {
+        using var samples = new Samples();
+        var job = await samples.SubmitAsync();
+        Assert.True(samples.Queue.TryClaim(job, new RenderClaim(Guid.NewGuid().ToString("N"), Guid.NewGuid().ToString("N"), DateTimeOffset.UtcNow)));
+        string cache = Path.Combine(samples.Folder, "cache"), spool = Path.Combine(cache, "jobs", job.Id);
+        RenderQueue.WriteJson(Path.Combine(spool, "job.json"), job);
+        RenderQueue.WriteJson(Path.Combine(spool, "outcome.json"), new RenderStatus { State = RenderJobState.Failed, Message = "Failed" });
+        var log = new List<string>();
+        var engine = new RenderWorkerEngine(samples.Queue, cache, Guid.NewGuid().ToString("N"), ["CPU"], new RenderEngineDispatcher(null!, null!)) { Log = log.Add };
+
+        using var stop = new CancellationTokenSource(TimeSpan.FromSeconds(1));
+        var error = await Record.ExceptionAsync(() => engine.RunAsync(stop.Token));
+        Assert.True(error is null or OperationCanceledException, error?.ToString());
+        Assert.Contains("Queue unavailable; local work retained: Worker no longer owns this job.", log);
+        Assert.False(File.Exists(Path.Combine(spool, "published.json")));
+    }
+
     internal static ((int, int) Size, byte[] Pixels) ReadPng(string path)
     {
         byte[] png = File.ReadAllBytes(path);
