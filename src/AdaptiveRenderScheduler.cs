@@ -11,7 +11,7 @@ public sealed class AdaptiveRenderScheduler
     readonly Dictionary<string, Ticket> active = [];
     readonly HashSet<string> rejected = [];
     readonly Func<int, int, Task> configure;
-    readonly Func<(int Cycles, int Waiting)> composition;
+    readonly Func<(int Active, int Waiting)> composition;
     readonly TimeProvider clock;
     readonly int requestedThreads;
     readonly string session = Guid.NewGuid().ToString("N");
@@ -495,7 +495,7 @@ public sealed class AdaptiveRenderScheduler
         {
             DateTimeOffset now = clock.GetUtcNow();
             resources = sample;
-            (int cycles, int waiting) = composition();
+            (int compositors, int waiting) = composition();
             bool fresh = AdaptiveWorkerPolicy.IsFresh(sample, now);
             // The first observation has no previous tick and contributes no sampled time. A
             // negative or over-15 s gap means the clock moved back or sampling stalled, and the
@@ -637,7 +637,7 @@ public sealed class AdaptiveRenderScheduler
                 Ceiling,
                 Frames.Active,
                 Cycles.Active,
-                cycles,
+                compositors,
                 waiting,
                 reason,
                 resources,

@@ -201,11 +201,11 @@ public sealed class CyclesCompositorPool : IAsyncDisposable
             // Shrinking the limit or changing threads bumps the generation. Idle sessions are
             // stopped here, and busy ones are stopped when they are returned. Growing without a
             // thread change keeps the running processes.
-            var retain = count < permits.Limit || threads != ThreadsPerWorker;
+            var restart = count < permits.Limit || threads != ThreadsPerWorker;
             Volatile.Write(ref configuredThreads, threads);
-            if (retain) generation++;
+            if (restart) generation++;
             permits.SetLimit(count);
-            if (retain) foreach (var session in available) await session.StopAsync();
+            if (restart) foreach (var session in available) await session.StopAsync();
         }
         finally { inventory.Release(); }
     }

@@ -476,7 +476,7 @@ public sealed class CyclesPersistentHostPool : IAsyncDisposable
             CancellationToken token,
             Action<string>? stageLog)
         {
-            Stopwatch process = Stopwatch.StartNew();
+            Stopwatch startup = Stopwatch.StartNew();
             CyclesEventServer pipe = new();
             ProcessStartInfo start = new(executable)
             {
@@ -527,7 +527,7 @@ public sealed class CyclesPersistentHostPool : IAsyncDisposable
                 {
                     throw new PersistentProtocolException("Cycles host does not advertise persistent protocol version 1.");
                 }
-                stageLog?.Invoke($"Persistent Cycles host ready after {process.Elapsed.TotalSeconds:F3}s (PID {child.Id})");
+                stageLog?.Invoke($"Persistent Cycles host ready after {startup.Elapsed.TotalSeconds:F3}s (PID {child.Id})");
                 host.hdriGroundVersion = root.TryGetProperty("hdriGroundVersion", out JsonElement hdriVersion) ? hdriVersion.GetInt32() : 0;
                 host.supportsTopologyLayers = root.TryGetProperty("topologyLayersVersion", out JsonElement topologyVersion) && topologyVersion.GetInt32() == 1;
                 host.supportsVolumeClippers = root.TryGetProperty("volumeClippersVersion", out JsonElement clippers) && clippers.GetInt32() == 1;

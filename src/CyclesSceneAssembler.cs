@@ -127,8 +127,8 @@ public static class CyclesSceneAssembler
         // With no retained objects, the count stored at offset 8 of layers.bin is cleared.
         if (retained.Count == 0 && File.Exists(Path.Combine(workingDirectory, "layers.bin")))
         {
-            using var clippers = new BinaryWriter(File.Open(Path.Combine(workingDirectory, "layers.bin"), FileMode.Open, FileAccess.Write));
-            clippers.BaseStream.Position = 8; clippers.Write(0u);
+            using var layers = new BinaryWriter(File.Open(Path.Combine(workingDirectory, "layers.bin"), FileMode.Open, FileAccess.Write));
+            layers.BaseStream.Position = 8; layers.Write(0u);
         }
     }
 

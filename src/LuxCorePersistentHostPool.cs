@@ -167,7 +167,7 @@ public sealed class LuxCorePersistentHostPool : IAsyncDisposable
         public string Key { get; }
         public Process Process { get; }
         public int Port { get; }
-        private string output;
+        private string logPath;
         private readonly Task stdout;
         private readonly Task stderr;
         // The scene lease is owned by the host and released only after its process has exited.
@@ -187,7 +187,7 @@ public sealed class LuxCorePersistentHostPool : IAsyncDisposable
             Key = key;
             Process = process;
             Port = port;
-            output = log;
+            logPath = log;
             this.sceneLease = sceneLease;
             // Both pipes are drained from construction so a chatty process cannot block on a full
             // output buffer.
@@ -197,14 +197,14 @@ public sealed class LuxCorePersistentHostPool : IAsyncDisposable
 
         public void SetLog(string path)
         {
-            lock (logGate) output = path;
+            lock (logGate) logPath = path;
         }
 
         /// <summary>Appends text to the current host log. Keeping every write inside logGate
         /// means a log switch and the output drains cannot interleave lines.</summary>
         public void AppendLog(string text)
         {
-            lock (logGate) File.AppendAllText(output, text, new UTF8Encoding(false));
+            lock (logGate) File.AppendAllText(logPath, text, new UTF8Encoding(false));
         }
 
         private async Task DrainAsync(StreamReader reader)
