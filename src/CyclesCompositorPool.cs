@@ -241,9 +241,9 @@ public sealed class CyclesCompositorPool : IAsyncDisposable
 
     public async Task RunAsync(string requestJson, CancellationToken token, Action<string> log = null)
     {
-        Session session = null;
+        Session session;
         int sessionGeneration;
-        Stopwatch waitTime = null;
+        Stopwatch waitTime;
         IDisposable permit = null;
         CancellationTokenSource request;
         lock (lifecycle)
@@ -301,9 +301,7 @@ public sealed class CyclesCompositorPool : IAsyncDisposable
         }
         finally
         {
-            waitTime = null;
             permit?.Dispose();
-            session = null;
             request?.Dispose();
         }
     }

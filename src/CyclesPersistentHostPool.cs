@@ -21,7 +21,7 @@ public sealed class CyclesPersistentHostPool : IAsyncDisposable
     readonly TimeSpan idleTimeout;
     readonly string executable;
     readonly int capacity;
-    readonly Func<int> retainedLimit;
+    readonly Func<int>? retainedLimit;
     readonly SemaphoreSlim leases;
     readonly CancellationTokenSource maintenanceCancellation = new();
     readonly Task maintenanceTask;
@@ -49,7 +49,7 @@ public sealed class CyclesPersistentHostPool : IAsyncDisposable
         if (idleTimeout <= TimeSpan.Zero) throw new ArgumentOutOfRangeException(nameof(idleTimeout));
         this.executable = Path.GetFullPath(executable);
         this.capacity = capacity;
-        this.retainedLimit = retainedLimit!;
+        this.retainedLimit = retainedLimit;
         this.idleTimeout = idleTimeout;
         leases = new(capacity, capacity);
         maintenanceTask = RetireIdleHostsAsync(maintenanceCancellation.Token);
@@ -73,15 +73,13 @@ public sealed class CyclesPersistentHostPool : IAsyncDisposable
         IDisposable? adaptiveLease = null;
         if (adaptiveSlots != null)
         {
-            Task<IDisposable> waitForAdaptiveLease = adaptiveSlots.EnterAsync(token);
-            adaptiveLease = await waitForAdaptiveLease;
+            adaptiveLease = await adaptiveSlots.EnterAsync(token);
         }
         try
         {
             if (renderSlots != null)
             {
-                Task wait = renderSlots.WaitAsync(token);
-                await wait;
+                await renderSlots.WaitAsync(token);
             }
             try
             {
@@ -957,8 +955,7 @@ public sealed class CyclesPersistentHostPool : IAsyncDisposable
                     process.Dispose();
                     try
                     {
-                        Task[] pumps = [stdoutPump, stderrPump];
-                        await Task.WhenAll(pumps);
+                        await Task.WhenAll(stdoutPump, stderrPump);
                     }
                     catch (Exception error) when (error is IOException or InvalidOperationException) { }
                 }

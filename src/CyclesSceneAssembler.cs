@@ -14,7 +14,7 @@ public static class CyclesSceneAssembler
         {
             string name = Path.GetFileName(file);
             // Assets are copied as they are; geometry.bin and scene.xml are written again below.
-            if (name is not "geometry.bin" and not "scene.xml") File.Copy(file, Path.Combine(workingDirectory, Path.GetFileName(file)), true);
+            if (name is not "geometry.bin" and not "scene.xml") File.Copy(file, Path.Combine(workingDirectory, name), true);
         }
 
         XDocument scene = ReadXml(Path.Combine(sceneDirectory, "scene.xml"));

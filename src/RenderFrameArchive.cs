@@ -377,7 +377,7 @@ public static class RenderFrameArchive
                 RenderQueue.ValidateId(id);
                 // Packaging only the files in each frame's recorded inventory rejects any file
                 // that changed after rendering.
-                Dictionary<string, RenderFile> files = await AddDirectoryAsync(zip, RenderQueue.SafePath(source, id), id + "/", token, frameResult.Files);
+                await AddDirectoryAsync(zip, RenderQueue.SafePath(source, id), id + "/", token, frameResult.Files);
             }
         // The manifest keeps the per-frame results and lists the single frames.zip file with its
         // checksum.

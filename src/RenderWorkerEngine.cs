@@ -170,7 +170,7 @@ public sealed partial class RenderWorkerEngine
                 RetireCacheDirectory("history/" + obsolete.Name);
         }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or
-                                          System.Text.Json.JsonException or InvalidDataException)
+                                          JsonException or InvalidDataException)
         {
             Log?.Invoke("Completion timing history unavailable: " + exception.Message);
         }
@@ -264,7 +264,7 @@ public sealed partial class RenderWorkerEngine
             }
         }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or
-                                          System.Text.Json.JsonException or InvalidDataException)
+                                          JsonException or InvalidDataException)
         {
             // Disk metadata or a NAS read cannot be allowed to discard fetched input.
             Log?.Invoke("Scene-cache cleanup deferred: " + exception.Message);
@@ -328,7 +328,7 @@ public sealed partial class RenderWorkerEngine
 
     public async Task<bool> RunOneAsync(CancellationToken token)
     {
-        var fileTime = System.Diagnostics.Stopwatch.StartNew();
+        var fileTime = Stopwatch.StartNew();
         // Only completed finishers are observed and removed; their exceptions are logged, and an
         // entry is never removed while its task is still running.
         foreach (var pending in finishing.ToArray())
@@ -478,7 +478,7 @@ public sealed partial class RenderWorkerEngine
         string? previewPath = null;
         int previewSequence = 0;
         RenderStatus outcome = new() { State = RenderJobState.Rendering, Worker = worker, Message = "Starting" };
-        var inputTime = System.Diagnostics.Stopwatch.StartNew();
+        var inputTime = Stopwatch.StartNew();
         var monitor = MonitorProgressAsync();
         try
         {
@@ -850,7 +850,7 @@ public sealed partial class RenderWorkerEngine
     private async Task QueueFinishingAsync(string spool,
         AdaptiveRenderScheduler.Ticket? admission, CancellationToken token)
     {
-        var wait = System.Diagnostics.Stopwatch.StartNew();
+        var wait = Stopwatch.StartNew();
         var job = RenderQueue.ReadJson<CyclesJob>(Path.Combine(spool, "job.json"));
         // RunContinuationsAsynchronously keeps the finisher from running inline inside
         // TrySetResult, which would otherwise execute the whole finishing step on this thread
