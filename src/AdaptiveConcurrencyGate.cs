@@ -64,7 +64,7 @@ public sealed class AdaptiveConcurrencyGate
     public void SetLimit(int value)
     {
         // Zero is allowed and blocks all new entries until the limit is raised.
-        if (value is < 0 or > 26) throw new ArgumentOutOfRangeException(nameof(value));
+        if (value is < 0 or > AdaptiveWorkerPolicy.MaximumFrames) throw new ArgumentOutOfRangeException(nameof(value));
         lock (sync)
         {
             limit = value;

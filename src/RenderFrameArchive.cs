@@ -19,7 +19,7 @@ public static class RenderFrameArchive
         if (frames < 1) throw new ArgumentOutOfRangeException(nameof(frames));
         // This is the number of frames per parent, about one tenth of the frames and capped at 50.
         // For example, 1 to 10 frames give 1, 95 frames give 10 and 600 frames give 50.
-        return Math.Min(50, 1 + (frames - 1) / 10);
+        return Math.Min(MaximumArchiveFrames, 1 + (frames - 1) / 10);
     }
 
     public static string? ParentId(string id)

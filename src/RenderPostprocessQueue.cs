@@ -22,7 +22,7 @@ public sealed class RenderPostprocessQueue
     {
         // Lanes range from 1 to 26, and publication may not exceed them; each of these problems is
         // reported under the name limit.
-        if (limit is < 1 or > 26 || publishConcurrency < 1 || publishConcurrency > limit)
+        if (limit is < 1 or > AdaptiveWorkerPolicy.MaximumFrames || publishConcurrency < 1 || publishConcurrency > limit)
             throw new ArgumentOutOfRangeException(nameof(limit));
         capacity = new AdaptiveConcurrencyGate(limit);
         publishers = new AdaptiveConcurrencyGate(publishConcurrency);
