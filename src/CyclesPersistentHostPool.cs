@@ -1,8 +1,6 @@
 using System.Diagnostics;
-using System.Diagnostics.CodeAnalysis;
 using System.Globalization;
 using System.ComponentModel;
-using System.IO.Pipes;
 using System.Text;
 using System.Text.Json;
 using System.Threading.Channels;

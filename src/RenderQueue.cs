@@ -1,4 +1,4 @@
-using System.Collections;using System.Runtime.CompilerServices;using System.Diagnostics;
+using System.Diagnostics;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;

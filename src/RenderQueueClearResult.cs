@@ -1,6 +1,3 @@
-using System.Net.Sockets;
-using System.Text.Json;
-
 namespace Teltazo.Rendering;
 
 public sealed record RenderQueueClearResult(
